@@ -196,6 +196,11 @@ internal static class Program {
         tooltip.AutoPopDelay = 8000;
         tooltip.ShowAlways = true;
         UpdateRegion();
+        // -Collapsed only set the flag, so the tab is laid out here once the picture exists.
+        if (collapsed) {
+            collapsed = false;
+            SetCollapsed(true);
+        }
 
         picture.MouseDown += delegate(object s, MouseEventArgs e) {
             if (e.Button != MouseButtons.Left) {
