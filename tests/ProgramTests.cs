@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -13,11 +14,18 @@ using Xunit;
 // after another and never share the pointer.
 public class ProgramTests : IDisposable {
     private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe");
+    // The X server resets whenever its last client leaves, as when a test ends its card, and
+    // refuses connections for a moment; this process stays a client so that never happens.
+    private static readonly IntPtr Display = XOpenDisplay(null);
     private readonly List<Process> started = new List<Process>();
     private readonly int screenW;
     private readonly int screenH;
 
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(string name);
+
     public ProgramTests() {
+        Assert.NotEqual(IntPtr.Zero, Display);
         string[] size = Xdo("getdisplaygeometry").Split(' ');
         screenW = int.Parse(size[0]);
         screenH = int.Parse(size[1]);
@@ -200,8 +208,8 @@ public class ProgramTests : IDisposable {
         }
         Xdo("mousemove " + x + " " + y + " mousedown 1 sleep 0.3" + steps + " mouseup 1");
         string moved = (screenW - 350) + "," + (screenH - 266);
-        WaitFor(() => File.Exists(Data(home, "window-pos.txt")), () => "window-pos.txt");
-        Assert.Equal(moved, File.ReadAllText(Data(home, "window-pos.txt")));
+        string saved = Data(home, "window-pos.txt");
+        WaitFor(() => File.Exists(saved) && File.ReadAllText(saved) == moved, () => "window-pos.txt to hold " + moved);
         card.Kill();
         Xdo("mousemove 0 0");
 
