@@ -424,8 +424,8 @@ internal static class Program {
         // The 33 ms animation timer runs only while work is live or a done flash is fresh. When it
         // stops, one last frame is forced, because UpdateVisual alone may see an unchanged key and
         // leave a mid-pulse frame on screen.
-        bool break30 = active || now < flashUntil;
-        if (break30) {
+        bool animate = active || now < flashUntil;
+        if (animate) {
             if (!animTimer.Enabled) animTimer.Start();
         } else if (animTimer.Enabled) {
             animTimer.Stop();
