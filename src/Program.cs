@@ -974,9 +974,8 @@ internal static class Program {
                     g.FillRectangle(wash, 0, 0, w, h);
                 }
             } else {
-                Rectangle work = new Rectangle(0, 0, w, h);
                 using (LinearGradientBrush fill = new LinearGradientBrush(
-                        work, cardTop, cardBottom, 90f)) {
+                        new Rectangle(0, 0, w, h), cardTop, cardBottom, 90f)) {
                     g.FillRectangle(fill, 0, 0, w, h);
                 }
             }
@@ -1044,8 +1043,7 @@ internal static class Program {
         if (picture == null) {
             return;
         }
-        Size size = picture.ClientSize;
-        int w = size.Width;
+        int w = picture.ClientSize.Width;
         int h = picture.ClientSize.Height;
         // Degenerate client sizes are skipped, for example before layout or while hidden.
         if (w <= 2 || h <= 2) {
