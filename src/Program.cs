@@ -961,7 +961,7 @@ internal static class Program {
                 // so it reflects the picture itself. Moving this below the wash would measure the
                 // wash instead.
                 double luma = AverageLuma(bmp, w, h);
-                int topWash = ExpandedWidth + (int)(luma * 85);
+                int topWash = 150 + (int)(luma * 85);
                 int bottomWash = 92 + (int)(luma * 82);
                 if (collapsed) {
                     // The collapsed tab gets a single uniform wash density.
