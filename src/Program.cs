@@ -1187,9 +1187,9 @@ internal static class Program {
         }
         using (Font labelFont = new Font("Microsoft YaHei UI", 9f))
         using (SolidBrush inkBrush = new SolidBrush(Color.FromArgb(labelAlpha, textColor)))
-        using (SolidBrush haloBrush = new SolidBrush(Color.FromArgb(labelAlpha, 0, 0, 0))) {
+        using (SolidBrush shadowBrush = new SolidBrush(Color.FromArgb(labelAlpha, 0, 0, 0))) {
             // The black copy is drawn first, 1px down and right, as a shadow under the text.
-            g.DrawString(StateLabel(st), labelFont, haloBrush, 95, 13);
+            g.DrawString(StateLabel(st), labelFont, shadowBrush, 95, 13);
             g.DrawString(StateLabel(st), labelFont, inkBrush, 94, 12);
         }
         if (flash && cardPath != null) {
@@ -1199,9 +1199,9 @@ internal static class Program {
             if (elapsed < 1000) {
                 int a = (int)(52 * (1 - elapsed / 1000.0));
                 if (a > 0) {
-                    using (SolidBrush flashDim = new SolidBrush(Color.FromArgb(a, Green))) {
+                    using (SolidBrush flashWash = new SolidBrush(Color.FromArgb(a, Green))) {
                         g.SetClip(cardPath);
-                        g.FillRectangle(flashDim, 0, 0, w, h);
+                        g.FillRectangle(flashWash, 0, 0, w, h);
                         g.ResetClip();
                     }
                 }
